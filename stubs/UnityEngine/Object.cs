@@ -279,10 +279,13 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Forgets every live behaviour, as loading a new scene would.</summary>
+        /// <summary>Destroys every object with a live behaviour, as loading a new scene would.</summary>
         public static void Reset()
         {
-            live.Clear();
+            foreach (MonoBehaviour behaviour in live.ToArray())
+            {
+                Object.DestroyImmediate(behaviour.gameObject);
+            }
         }
 
         internal static void Send(MonoBehaviour _behaviour, string _message)

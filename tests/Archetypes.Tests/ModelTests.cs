@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using UMA;
 using UMA.PoseTools;
@@ -132,6 +133,38 @@ public class ModelTests : GameTest
         Object.DestroyImmediate(model);
         Assert.DoesNotContain(uma, UMARenderTextureManager.Instance.Managed);
         Assert.Null(typeof(XUiC_OptionsVideo).GetField("OnSettingsChanged", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+    }
+
+    [Fact]
+    public void SeatedPlayersTakeTheirSeatAndLocalOnesSkipUpdatesWhileTheCharacterWindowIsShut()
+    {
+        EntityVehicle vehicle = new GameObject("vehicle").AddComponent<EntityVehicle>();
+        vehicle.vehicle.seatIKTargets.AddRange(new[] { new List<Transform>(), new List<Transform> { vehicle.transform } });
+        EntityPlayer remote = EntityFactory.CreateEntity<EntityPlayer>(1, new World(), _p =>
+        {
+            _p.playerProfile = new PlayerProfile();
+            _p.isEntityRemote = true;
+            _p.AttachedToEntity = vehicle;
+        });
+        vehicle.seats.AddRange(new Entity[] { null, remote });
+        Frames(1);
+        Assert.Same(vehicle.vehicle.seatIKTargets[1], remote.ikTargets);
+        Assert.True(remote.vehicleAnimation);
+        Assert.Equal(1, remote.inventory.holdingItemUpdates);
+        ((EModelUMA)remote.emodel).BuildUMANow();
+        Frames(1);
+        Assert.Same(UMAOf(remote).animator, ((AvatarCharacterController)remote.emodel.avatarController).CharacterBody.Animator);
+
+        EntityPlayerLocal local = player(new PlayerProfile());
+        local.AttachedToEntity = vehicle;
+        UpdateLightOnPlayers light = UMAOf(local).GetComponent<UpdateLightOnPlayers>();
+        ((EModelUMA)local.emodel).BuildUMANow();
+        Frames(1);
+        Assert.Equal(1, light.updates);
+        LocalPlayerUI.primaryUI.windowManager.Open("character", false);
+        ((EModelUMA)local.emodel).BuildUMANow();
+        Frames(1);
+        Assert.Equal(2, light.updates);
     }
 
     [Fact]

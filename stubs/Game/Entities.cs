@@ -54,7 +54,6 @@ public class EntityAlive : Entity
     public bool IsCrouching;
     public bool vehicleAnimation;
     public List<Transform> ikTargets;
-    public int equipmentReassigned;
 
     public void SetVehicleAnimation(int _animHash, bool _isOn)
     {
@@ -66,9 +65,9 @@ public class EntityAlive : Entity
         ikTargets = _targets;
     }
 
+    /// <summary>The stand-in holds no equipment objects to move.</summary>
     public void ReassignEquipmentTransforms()
     {
-        equipmentReassigned++;
     }
 }
 

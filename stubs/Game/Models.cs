@@ -60,13 +60,10 @@ public class EModelBase : MonoBehaviour
         avatarController = transform.gameObject.AddComponent<AvatarCharacterController>();
     }
 
-    /// <summary>The stand-in has no inverse kinematics; it counts the calls.</summary>
+    /// <summary>The stand-in has no inverse kinematics.</summary>
     protected void AddIKController()
     {
-        ikControllersAdded++;
     }
-
-    public int ikControllersAdded;
 
     public virtual Transform GetHitTransform(DamageSource _damageSource)
     {

@@ -79,10 +79,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string _name)
         {
             name = _name;
@@ -92,8 +88,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => active;
 
@@ -239,18 +233,11 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
-        public int childCount => children.Count;
-
         public void SetParent(Transform _parent)
         {
             parentTransform?.children.Remove(this);
             parentTransform = _parent;
             _parent?.children.Add(this);
-        }
-
-        public Transform GetChild(int _index)
-        {
-            return children[_index];
         }
 
         public Transform Find(string _name)

@@ -96,13 +96,6 @@ namespace UnityEngine
         public float y;
         public float z;
 
-        public Vector3(float _x, float _y, float _z)
-        {
-            x = _x;
-            y = _y;
-            z = _z;
-        }
-
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
+        public static Vector3 zero => new Vector3();
     }
 }

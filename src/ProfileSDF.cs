@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using UMA;
 using UnityEngine;
@@ -81,7 +82,7 @@ public class ProfileSDF
             new XAttribute("skin_color", ArchetypesFromXml.FormatColor(_profile.SkinColor)),
             new XAttribute("eye_color", ArchetypesFromXml.FormatColor(_profile.EyeColor)),
             new XAttribute("eyebrow_color", ArchetypesFromXml.FormatColor(_profile.EyebrowColor)),
-            new XAttribute("dna", string.Join(",", _profile.Dna.Values.Select(_v => System.Xml.XmlConvert.ToString(_v))))));
+            new XAttribute("dna", string.Join(",", _profile.Dna.Values.Select(_v => XmlConvert.ToString(_v))))));
         save();
     }
 
@@ -123,7 +124,7 @@ public class ProfileSDF
         string[] dna = ((string)e.Attribute("dna")).Split(',');
         for (int i = 0; i < dna.Length; i++)
         {
-            profile.Dna.SetValue(i, System.Xml.XmlConvert.ToSingle(dna[i]));
+            profile.Dna.SetValue(i, XmlConvert.ToSingle(dna[i]));
         }
         return profile;
     }

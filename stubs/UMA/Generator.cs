@@ -85,7 +85,7 @@ namespace UMA
             _umaData.myRenderer.materials = new[] { material };
             if (!_umaData.ArchetypeIsPlayer && _umaData.ArchetypeName != "")
             {
-                (ArchetypeTextureCache ?? new ArchetypeTextureCache()).SaveToFile(_umaData.ArchetypeName);
+                ArchetypeTextureCache?.SaveToFile(_umaData.ArchetypeName);
             }
             _umaData.RaiseBuilt(created);
         }

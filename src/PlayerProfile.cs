@@ -30,9 +30,10 @@ public class PlayerProfile
     {
         PlayerProfile profile = (PlayerProfile)MemberwiseClone();
         profile.Dna = new UMADnaHumanoid();
-        for (int i = 0; i < Dna.Values.Length; i++)
+        float[] values = Dna.Values;
+        for (int i = 0; i < values.Length; i++)
         {
-            profile.Dna.SetValue(i, Dna.Values[i]);
+            profile.Dna.SetValue(i, values[i]);
         }
         return profile;
     }

@@ -28,10 +28,9 @@ public static class Program
         Console.WriteLine($"data: {Application.dataPath}\nuser: {Application.persistentDataPath}\nprofile: {profile}");
 
         // The game's start: the UMA library, the static data and the generator.
-        Console.WriteLine($"UMA library: {File.ReadAllLines(Path.Combine(Application.dataPath, "Resources", "UMA", "Slots.txt")).Length} slots");
-        SlotLibrary.Instance.ContainsSlot("");
-        OverlayLibrary.Instance.ContainsOverlay("");
-        RaceLibrary.Instance.GetRace("");
+        _ = SlotLibrary.Instance;
+        _ = OverlayLibrary.Instance;
+        _ = RaceLibrary.Instance;
         WorldStaticData.LoadAllXmls();
         new GameObject("UMAGenerator").AddComponent<UMAGenerator>();
 

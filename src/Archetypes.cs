@@ -169,8 +169,7 @@ public class Archetypes
     }
 
     /// <summary>
-    /// The profile entry is deleted before the list lookup is used. An unknown name leaves index at
-    /// -1, and RemoveAt(-1) then throws ArgumentOutOfRangeException.
+    /// Removes the archetype and its profile entry. An unknown name changes nothing.
     /// </summary>
     public void RemoveArchtype(string _archetypeName)
     {
@@ -183,6 +182,9 @@ public class Archetypes
                 break;
             }
         }
+
+        if (index == -1)
+            return;
 
         ProfileSDF profile = new ProfileSDF();
         profile.Open();
@@ -293,6 +295,9 @@ public class Archetypes
             var list = (_entity as EntityAlive).equipment.GetItems();
             for (int i = 0; i < list.Length; i++)
             {
+                if (list[i] == null)
+                    continue;
+
                 var item = ItemClass.GetForId(list[i].type);
                 if (item == null || item.UmaSlotData == null)
                     continue;
@@ -300,7 +305,7 @@ public class Archetypes
                 var slot = _umaData.umaRecipe.GetSlot(item.UmaSlotData.Index);
                 // getMeshName returns "" for an unknown mesh, so a missing mesh never matches and
                 // masks nothing.
-                if (slot != null && slot.asset.slotName == getMeshName(_archetype, SlotLibrary.Instance, item.UmaSlotData.Name))
+                if (slot != null && slot.asset.slotName == getMeshName(_archetype, SlotLibrary.Instance, list[i].GetPropertyOverride("UMA.Mesh", item.UmaSlotData.Name)))
                 {
                     for (int j = 0; j < item.UmaSlotData.Masks.Count; j++)
                     {
@@ -458,6 +463,9 @@ public class Archetypes
             {
                 for (int i = 0; i < items.Length; i++)
                 {
+                    if (items[i] == null)
+                        continue;
+
                     var itemClass = ItemClass.GetForId(items[i].type);
                     // Only items whose EquipmentSlot is 0 take part in the hat and hair handling.
                     if (itemClass == null || itemClass.UmaSlotData == null || itemClass.UmaSlotData.EquipmentSlot != 0)
@@ -668,6 +676,8 @@ public class Archetypes
                         for (int i = 0; i < newHairSlot.asset.tags.Length; i++)
                         {
                             var overlay = _overlayLib.InstantiateOverlay(getOverlayName(_archetype, _overlayLib, newHairSlot.asset.tags[i]));
+                            if (overlay == null)
+                                continue;
                             overlay.SetColor(0, (UnityEngine.Color32)hairColor);
                             newHairSlot.AddOverlay(overlay);
                             
@@ -688,6 +698,8 @@ public class Archetypes
                         for(int i = 0; i < newBeardSlot.asset.tags.Length; i++)
                         {
                             var overlay = _overlayLib.InstantiateOverlay(getOverlayName(_archetype, _overlayLib, newBeardSlot.asset.tags[i]));
+                            if (overlay == null)
+                                continue;
                             
                             overlay.SetColor(0, (UnityEngine.Color32)hairColor);
                             newBeardSlot.AddOverlay(overlay);

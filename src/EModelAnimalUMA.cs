@@ -231,7 +231,8 @@ public class EModelAnimalUMA : EModelStandard
                     nmlist.Add(mlist[i]);
                 }
 
-                // assign the textures from the first material to our new material. This will not take into account multiple materials with different schemes.
+                // assign the textures from the first material to our new material, a copy of the cached one so other creatures keep their own. This will not take into account multiple materials with different schemes.
+                furMaterial = new Material(furMaterial);
                 Texture mainT = mlist[0].GetTexture("_MainTex");
                 Texture bumpT = mlist[0].GetTexture("_BumpMap");
                 Texture specG = mlist[0].GetTexture("_SpecGlossMap");

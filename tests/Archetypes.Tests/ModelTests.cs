@@ -171,6 +171,7 @@ public class ModelTests : GameTest
     public void AnimalModelFallsBackToBearBaseAndGetsFur()
     {
         EntityAlive entity = animal("animalBear", "NoSuchTemplate");
+        animal("animalBear", "BearBase");
         EModelAnimalUMA model = entity.GetComponent<EModelAnimalUMA>();
         UMAData uma = model.umaData;
         Assert.Equal("BearBase", uma.ArchetypeName);

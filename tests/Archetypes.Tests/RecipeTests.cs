@@ -123,7 +123,7 @@ public class RecipeTests : GameTest
         black.PropertyOverrides["UMA.Overlay0Tint"] = "#101010";
         build("BaseMale", wearing(black));
         Assert.Equal("unisex_shirt: unisex_shirt_stripes 16,16,16,255", Slot(uma, 19));
-        Assert.NotNull(Slot(uma, 4));
+        Assert.Null(Slot(uma, 4));
     }
 
     [Theory]
@@ -167,6 +167,9 @@ public class RecipeTests : GameTest
 
         build("BaseMale", wearing(hat("false")), profile);
         Assert.Null(Slot(uma, 8));
+
+        build("BaseMale", wearing(hat(), null), profile);
+        Assert.Equal("unisex_cowboy_hat: unisex_cowboy_hat 107,68,35,255", Slot(uma, 16));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using Xunit;
 
@@ -30,7 +29,7 @@ public class RegistryTests : GameTest
         registry.RemoveArchtype("Scout");
         Assert.Null(registry.GetArchetype("Scout"));
         Assert.Equal("", PlayerProfile.LoadProfile("Scout").Archetype);
-        Assert.Throws<ArgumentOutOfRangeException>(() => registry.RemoveArchtype("Nobody"));
+        registry.RemoveArchtype("Nobody");
         Assert.Null(registry.GetArchetype("ranger"));
 
         Archetypes.Cleanup();

@@ -28,14 +28,14 @@ public class EModelUMA : EModelPlayer
         }
         // The generator is told whether this is a dedicated server before any avatar is built.
         UMAGenerator.Instance.IsDedicatedServer = GameManager.IsDedicatedServer;
-        XUiC_OptionsVideo.OnSettingsChanged += NGuiWdwOptionsGraphics_OnGraphicsChanged;
+        XUiC_OptionsVideo.OnSettingsChanged += XUiC_OptionsVideo_OnSettingsChanged;
     }
 
     private void OnDestroy()
     {
         // The render texture manager is told about the UMA data before this component goes away.
         UMARenderTextureManager.Instance.OnDestroyed(this.umaDynamicAvatar.umaData);
-        XUiC_OptionsVideo.OnSettingsChanged -= NGuiWdwOptionsGraphics_OnGraphicsChanged;
+        XUiC_OptionsVideo.OnSettingsChanged -= XUiC_OptionsVideo_OnSettingsChanged;
     }
 
     public override void Init(World _world, Entity _entity)
@@ -66,34 +66,31 @@ public class EModelUMA : EModelPlayer
         {
             return;
         }
-        bool isMale = this.archetype.IsMale;
         // The mesh is cleared because the body comes from UMA rather than a prefab mesh.
         _ec.mesh = null;
-        string text = "player_" + (isMale ? "male" : "female") + "Ragdoll";
-        this.modelName = text;
-        Transform transform = this.GenerateOneUMA(_ec);
-        transform.name = text;
-        transform.tag = "E_BP_Body";
-        transform.SetParent(this.modelTransformParent);
-        transform.localPosition = Vector3.zero;
-        transform.localEulerAngles = Vector3.zero;
-        transform.gameObject.SetActive(true);
+        this.modelName = "player_" + (this.archetype.IsMale ? "male" : "female") + "Ragdoll";
+        Transform umaTransform = this.GenerateOneUMA(_ec);
+        umaTransform.name = this.modelName;
+        umaTransform.tag = "E_BP_Body";
+        umaTransform.SetParent(this.modelTransformParent);
+        umaTransform.localPosition = Vector3.zero;
+        umaTransform.localEulerAngles = Vector3.zero;
+        umaTransform.gameObject.SetActive(true);
         // Makes Update reattach equipment and IK once the first UMA build completes.
         this.isUMAUpdatePending = true;
-        this.updateLight = transform.gameObject.AddComponent<UpdateLightOnPlayers>();
+        this.updateLight = umaTransform.gameObject.AddComponent<UpdateLightOnPlayers>();
         this.updateLight.IsSkinnedMesh = true;
-        transform.gameObject.AddComponent<AnimationEventBridge>();
+        umaTransform.gameObject.AddComponent<AnimationEventBridge>();
         this.setBodyColors();
     }
 
     protected Transform GenerateOneUMA(EntityClass _ec)
     {
-        GameObject gameObject = new GameObject("Generated Character");
-        this.umaDynamicAvatar = gameObject.AddComponent<UMADynamicAvatar>();
+        GameObject avatarObject = new GameObject("Generated Character");
+        this.umaDynamicAvatar = avatarObject.AddComponent<UMADynamicAvatar>();
         this.umaDynamicAvatar.Initialize();
         this.umaDynamicAvatar.umaGenerator = UMAGenerator.Instance;
         this.umaDynamicAvatar.umaData.umaGenerator = UMAGenerator.Instance;
-        bool isMale = this.archetype.IsMale;
         // Non-customisable archetypes use their own DNA and ignore the player's profile.
         if (!this.archetype.CanCustomize)
         {
@@ -103,7 +100,7 @@ public class EModelUMA : EModelPlayer
         {
             this.umaDynamicAvatar.umaData.umaRecipe.AddDna(this.playerEntity.playerProfile.Dna);
         }
-        if (isMale)
+        if (this.archetype.IsMale)
         {
             this.umaDynamicAvatar.umaData.umaRecipe.SetRace(RaceLibrary.Instance.GetRace("HumanMale"));
         }
@@ -112,13 +109,12 @@ public class EModelUMA : EModelPlayer
             this.umaDynamicAvatar.umaData.umaRecipe.SetRace(RaceLibrary.Instance.GetRace("HumanFemale"));
         }
         this.fullyBuildUMA();
-        UMAGeneratorBuiltin instance = UMAGenerator.Instance;
-        this.umaDynamicAvatar.animationController = instance.suvivorController;
+        this.umaDynamicAvatar.animationController = UMAGenerator.Instance.suvivorController;
         // Subscribed before Dirty so the created event of the first build is not missed.
-        this.umaDynamicAvatar.umaData.OnCharacterCreated += new Action<global::UMA.UMAData>(this.onCharacterCreated);
+        this.umaDynamicAvatar.umaData.OnCharacterCreated += this.onCharacterCreated;
         this.umaDynamicAvatar.umaData.Dirty();
         this.umaDynamicAvatar.UpdateNewRace(true);
-        return gameObject.transform;
+        return avatarObject.transform;
     }
 
     private void setBodyColors()
@@ -172,7 +168,7 @@ public class EModelUMA : EModelPlayer
         base.SwitchModelAndView(_isFPV, _isMale);
     }
 
-    public void onCharacterUpdated(global::UMA.UMAData _umaData)
+    public void onCharacterUpdated(UMAData _umaData)
     {
         // A local player attached to an entity skips the update while the character window is
         // closed, leaving the pose set for the vehicle untouched.
@@ -225,7 +221,7 @@ public class EModelUMA : EModelPlayer
         }
     }
 
-    public void onCharacterCreated(global::UMA.UMAData _umaData)
+    public void onCharacterCreated(UMAData _umaData)
     {
         this.SetupUMABodyColliders(_umaData.umaRoot.transform);
         if (!GameManager.IsDedicatedServer)
@@ -285,7 +281,7 @@ public class EModelUMA : EModelPlayer
         this.umaDynamicAvatar.umaData.OnCharacterUpdated += this.onCharacterUpdated;
     }
 
-    private void NGuiWdwOptionsGraphics_OnGraphicsChanged()
+    private void XUiC_OptionsVideo_OnSettingsChanged()
     {
         this.buildUMANextFrame = true;
     }
@@ -299,10 +295,10 @@ public class EModelUMA : EModelPlayer
         entityAlive.SetVehicleAnimation(AvatarController.vehicleIdleHash, entityVehicle != null);
         if (entityVehicle != null)
         {
-            int seatFromPosition = entityVehicle.FindAttachSlot(entityAlive);
+            int seat = entityVehicle.FindAttachSlot(entityAlive);
             Vehicle vehicle = entityVehicle.GetVehicle();
             // IK targets come from the seat this entity occupies in the vehicle.
-            entityAlive.SetIKTargets(vehicle.GetIKTargets(seatFromPosition));
+            entityAlive.SetIKTargets(vehicle.GetIKTargets(seat));
         }
     }
 
@@ -336,9 +332,9 @@ public class EModelUMA : EModelPlayer
         // queued and generated at once.
         if (this.umaDynamicAvatar.umaData.myRenderer == null || this.umaDynamicAvatar.umaData.myRenderer.sharedMesh == null)
         {
-            UMAGenerator instance = UMAGenerator.Instance;
-            instance.addDirtyUMA(this.umaDynamicAvatar.umaData);
-            instance.OnDirtyUpdate();
+            UMAGenerator generator = UMAGenerator.Instance;
+            generator.addDirtyUMA(this.umaDynamicAvatar.umaData);
+            generator.OnDirtyUpdate();
         }
         // A rebuild waits until the timer runs out; a graphics change sets the flag without
         // touching the timer, so it rebuilds on the next frame unless a delay is pending.
@@ -366,7 +362,7 @@ public class EModelUMA : EModelPlayer
     {
         // Remote or entity-less avatars wait 2 seconds, local ones 1 second; repeated calls
         // restart the delay.
-        this.rebuildTimer = ((this.entity == null || this.entity.isEntityRemote) ? 2f : 1f);
+        this.rebuildTimer = (this.entity == null || this.entity.isEntityRemote) ? 2f : 1f;
         this.buildUMANextFrame = true;
     }
 
@@ -401,12 +397,12 @@ public class EModelUMA : EModelPlayer
     {
         // Ragdoll components are added under the "Position" bone, which is tagged as the biped
         // root.
-        Transform transform2 = bodyRoot.FindInChilds("Position", false);
-        transform2.tag = "E_BP_BipedRoot";
+        Transform positionTransform = bodyRoot.FindInChilds("Position", false);
+        positionTransform.tag = "E_BP_BipedRoot";
         RagdollAsset ragdollAsset = Resources.Load<RagdollAsset>("UMA/HumanRagdoll");
         if (ragdollAsset != null)
         {
-            ragdollAsset.AddRagdollComponents(transform2);
+            ragdollAsset.AddRagdollComponents(positionTransform);
             // The asset is unloaded right after use; components it added stay on the skeleton.
             Resources.UnloadAsset(ragdollAsset);
         }
@@ -418,30 +414,30 @@ public class EModelUMA : EModelPlayer
         Transform umaRoot = this.umaDynamicAvatar.umaData.umaRoot.transform;
         // Components are collected before any are destroyed; joints go before rigidbodies because
         // a CharacterJoint needs a Rigidbody on the same object.
-        Collider[] componentsInChildren = umaRoot.GetComponentsInChildren<Collider>();
-        Rigidbody[] componentsInChildren2 = umaRoot.GetComponentsInChildren<Rigidbody>();
-        CharacterJoint[] componentsInChildren3 = umaRoot.GetComponentsInChildren<CharacterJoint>();
+        Collider[] colliders = umaRoot.GetComponentsInChildren<Collider>();
+        Rigidbody[] rigidbodies = umaRoot.GetComponentsInChildren<Rigidbody>();
+        CharacterJoint[] characterJoints = umaRoot.GetComponentsInChildren<CharacterJoint>();
         foreach (RagdollWhenHit ragdollWhenHit in umaRoot.GetComponentsInChildren<RagdollWhenHit>())
         {
             UnityEngine.Object.DestroyImmediate(ragdollWhenHit);
         }
-        foreach (Collider collider in componentsInChildren)
+        foreach (Collider collider in colliders)
         {
             UnityEngine.Object.DestroyImmediate(collider);
         }
-        foreach (CharacterJoint characterJoint in componentsInChildren3)
+        foreach (CharacterJoint characterJoint in characterJoints)
         {
             UnityEngine.Object.DestroyImmediate(characterJoint);
         }
-        foreach (Rigidbody rigidbody in componentsInChildren2)
+        foreach (Rigidbody rigidbody in rigidbodies)
         {
             UnityEngine.Object.DestroyImmediate(rigidbody);
         }
-        Transform transform = umaRoot.FindInChilds("Position", false);
+        Transform positionTransform = umaRoot.FindInChilds("Position", false);
         RagdollAsset ragdollAsset = Resources.Load<RagdollAsset>("UMA/HumanRagdoll");
         if (ragdollAsset != null)
         {
-            ragdollAsset.AddRagdollComponents(transform);
+            ragdollAsset.AddRagdollComponents(positionTransform);
             Resources.UnloadAsset(ragdollAsset);
         }
         // Colliders must be rebound after the ragdoll is rebuilt, since the old ones were just
@@ -459,28 +455,28 @@ public class EModelUMA : EModelPlayer
             {
                 return;
             }
-            UMAExpressionPlayer component = this.umaDynamicAvatar.umaData.animator.gameObject.GetComponent<UMAExpressionPlayer>();
-            if (component != null)
+            UMAExpressionPlayer player = this.umaDynamicAvatar.umaData.animator.gameObject.GetComponent<UMAExpressionPlayer>();
+            if (player != null)
             {
-                component.Reset();
+                player.Reset();
             }
             // The component found above is destroyed immediately, so the null check below always
             // adds a fresh UMAExpressionPlayer; Reset runs first so the old player releases its
             // pose before removal.
-            UnityEngine.Object.DestroyImmediate(component);
-            if (component == null)
+            UnityEngine.Object.DestroyImmediate(player);
+            if (player == null)
             {
-                component = this.umaDynamicAvatar.umaData.animator.gameObject.AddComponent<UMAExpressionPlayer>();
+                player = this.umaDynamicAvatar.umaData.animator.gameObject.AddComponent<UMAExpressionPlayer>();
             }
-            component.overrideMecanimNeck = true;
-            component.overrideMecanimHead = true;
-            component.overrideMecanimJaw = true;
-            component.overrideMecanimEyes = true;
-            component.enableBlinking = this.archetype.ExpressionData.BlinkingEnabled;
-            component.minBlinkDelay = this.archetype.ExpressionData.BlinkMinDelay;
-            component.maxBlinkDelay = this.archetype.ExpressionData.BlinkMaxDelay;
-            component.enableSaccades = this.archetype.ExpressionData.SaccadesEnabled;
-            float[] values = component.Values;
+            player.overrideMecanimNeck = true;
+            player.overrideMecanimHead = true;
+            player.overrideMecanimJaw = true;
+            player.overrideMecanimEyes = true;
+            player.enableBlinking = this.archetype.ExpressionData.BlinkingEnabled;
+            player.minBlinkDelay = this.archetype.ExpressionData.BlinkMinDelay;
+            player.maxBlinkDelay = this.archetype.ExpressionData.BlinkMaxDelay;
+            player.enableSaccades = this.archetype.ExpressionData.SaccadesEnabled;
+            float[] values = player.Values;
             for (int i = 0; i < ExpressionPlayer.PoseNames.Length; i++)
             {
                 string key = ExpressionPlayer.PoseNames[i];
@@ -491,22 +487,22 @@ public class EModelUMA : EModelPlayer
                     values[i] = this.archetype.ExpressionData.ExpressionValues[key];
                 }
             }
-            component.Values = values;
+            player.Values = values;
             // Rebind after changing expression values so the animator picks up the bones the
             // expression player overrides.
             this.umaDynamicAvatar.umaData.animator.Rebind();
-            if (component != null)
+            if (player != null)
             {
                 if (this.archetype.IsMale)
                 {
                     if (UMAGenerator.Instance.MaleExpressionSet != null)
                     {
-                        component.expressionSet = UMAGenerator.Instance.MaleExpressionSet;
+                        player.expressionSet = UMAGenerator.Instance.MaleExpressionSet;
                     }
                 }
                 else if (UMAGenerator.Instance.FemaleExpressionSet != null)
                 {
-                    component.expressionSet = UMAGenerator.Instance.FemaleExpressionSet;
+                    player.expressionSet = UMAGenerator.Instance.FemaleExpressionSet;
                 }
             }
         }

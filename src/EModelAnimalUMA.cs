@@ -103,10 +103,8 @@ public class EModelAnimalUMA : EModelStandard
 
         BuildUMA();
 
-        UMAGeneratorBuiltin builtInGen = UMAGenerator.Instance;
-
         // We need this because UMA isnt populating this in the RaceLibrary.
-        dynamicAvatar.animationController = builtInGen.bearController;
+        dynamicAvatar.animationController = UMAGenerator.Instance.bearController;
 
         // Character creation completes through this callback, where colliders, controller and fur
         // are set up.
@@ -275,7 +273,7 @@ public class EModelAnimalUMA : EModelStandard
 
         // Assumes the bone hierarchy has a "Position" child; if it is absent the tag assignment
         // fails.
-        Transform biteSensorTransform = ((Transform)bodyRoot).FindInChilds("Position");
+        Transform biteSensorTransform = bodyRoot.FindInChilds("Position");
         biteSensorTransform.tag = "E_BP_BipedRoot";
 
         if (!string.IsNullOrEmpty(EntityClass.list[entity.entityClass].CollidersRagdollAsset))

@@ -91,8 +91,6 @@ public class Archetypes
         previewCharacterAvatar.umaData.umaRecipe.slotDataList = new SlotData[32];
 
         Archetype archetype = GetArchetype(archetypeName);
-        bool isMale = archetype.IsMale;
-
         previewCharacterAvatar.umaData.umaRecipe.AddDna(archetype.Dna);
 
         // Bears and wolves get no human race, so their preview object is destroyed before anything
@@ -103,7 +101,7 @@ public class Archetypes
             return;
         }
 
-        if (isMale)
+        if (archetype.IsMale)
             previewCharacterAvatar.umaData.umaRecipe.SetRace(RaceLibrary.Instance.GetRace("HumanMale"));
         else
             previewCharacterAvatar.umaData.umaRecipe.SetRace(RaceLibrary.Instance.GetRace("HumanFemale"));
@@ -446,7 +444,7 @@ public class Archetypes
                                     var textureSlot = _overlayLib.InstantiateOverlay(overlayName);
                                     // Colors[j] is indexed with the texture index, so each texture
                                     // needs a matching colour entry.
-                                    Color32 color = getColorFromString(items[i].GetPropertyOverride("UMA.Overlay" + j + "Tint", itemClass.UmaSlotData.Colors[j]), hairColor, eyeColor, skinColor); ;
+                                    Color32 color = getColorFromString(items[i].GetPropertyOverride("UMA.Overlay" + j + "Tint", itemClass.UmaSlotData.Colors[j]), hairColor, eyeColor, skinColor);
                                     textureSlot.SetColor(0, color);
                                     slot.AddOverlay(textureSlot);
                                 }
@@ -467,8 +465,8 @@ public class Archetypes
                         continue;
 
                     var itemClass = ItemClass.GetForId(items[i].type);
-                    // Only items whose EquipmentSlot is 0 take part in the hat and hair handling.
-                    if (itemClass == null || itemClass.UmaSlotData == null || itemClass.UmaSlotData.EquipmentSlot != 0)
+                    // Only items whose EquipmentSlot is Head take part in the hat and hair handling.
+                    if (itemClass == null || itemClass.UmaSlotData == null || itemClass.UmaSlotData.EquipmentSlot != EquipmentSlots.Head)
                         continue;
 
                     string showHair = "false";
@@ -623,7 +621,7 @@ public class Archetypes
                             var textureSlot = _overlayLib.InstantiateOverlay(overlayName);
                             // Colors[j] pairs with Textures[j], so the two lists must be the same
                             // length.
-                            textureSlot.SetColor(0, (UnityEngine.Color32)getColorFromString(_archetype.PreviewSlots[i].Colors[j], _hairColor, _eyeColor, _skinColor));
+                            textureSlot.SetColor(0, getColorFromString(_archetype.PreviewSlots[i].Colors[j], _hairColor, _eyeColor, _skinColor));
 
                             slot.AddOverlay(textureSlot);
                         }
@@ -678,7 +676,7 @@ public class Archetypes
                             var overlay = _overlayLib.InstantiateOverlay(getOverlayName(_archetype, _overlayLib, newHairSlot.asset.tags[i]));
                             if (overlay == null)
                                 continue;
-                            overlay.SetColor(0, (UnityEngine.Color32)hairColor);
+                            overlay.SetColor(0, hairColor);
                             newHairSlot.AddOverlay(overlay);
                             
                         }
@@ -701,7 +699,7 @@ public class Archetypes
                             if (overlay == null)
                                 continue;
                             
-                            overlay.SetColor(0, (UnityEngine.Color32)hairColor);
+                            overlay.SetColor(0, hairColor);
                             newBeardSlot.AddOverlay(overlay);
                             
                         }
@@ -737,7 +735,7 @@ public class Archetypes
                     if (overlayName != "")
                     {
                         var textureSlot = _overlayLib.InstantiateOverlay(overlayName);
-                        textureSlot.SetColor(0, (UnityEngine.Color32)getColorFromString(_archetype.BaseSlots[i].Colors[j], hairColor, eyeColor, skinColor));
+                        textureSlot.SetColor(0, getColorFromString(_archetype.BaseSlots[i].Colors[j], hairColor, eyeColor, skinColor));
                         slot.AddOverlay(textureSlot);
                     }
                 }
@@ -787,11 +785,11 @@ public class Archetypes
 
             color = color.Replace("#", "").Replace(" ", "");
             if (color.Length < 6) return UnityEngine.Color.white;
-            byte re = byte.Parse(color.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-            byte gr = byte.Parse(color.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-            byte bi = byte.Parse(color.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
+            byte red = byte.Parse(color.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+            byte green = byte.Parse(color.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+            byte blue = byte.Parse(color.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
 
-            return new UnityEngine.Color32(re, gr, bi, 255);
+            return new UnityEngine.Color32(red, green, blue, 255);
         }
 
     }

@@ -157,14 +157,14 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 
 		if (slotSelector != null)
 		{
-			slotSelector.OnSelectedSlotChanged += XUiC_SlotLayerEditor_OnSelectedSlotChanged;
+			slotSelector.OnSelectedSlotChanged += SlotSelector_OnSelectedSlotChanged;
 		}
 
 		layerSelector = this.GetChildByType<XUiC_LayerSelector>();
 
 		if (layerSelector != null)
 		{
-			layerSelector.OnSelectedLayerChanged += XUiC_SlotLayerEditor_OnSelectedLayerChanged;
+			layerSelector.OnSelectedLayerChanged += LayerSelector_OnSelectedLayerChanged;
 		}
 
 		XUiController overlaySelectorController = GetChildById("overlaySelector");
@@ -492,7 +492,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 			{
 				// A slot matches only when slot, layer and overlay index all agree and the index
 				// is within that slot's colour list; the first match wins.
-				if (selectedSlot == (int)archetype.PreviewSlots[i].EquipmentSlot && selectedLayer == (int)archetype.PreviewSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.PreviewSlots[i].Colors.Count)
+				if (selectedSlot == (int)archetype.PreviewSlots[i].EquipmentSlot && selectedLayer == archetype.PreviewSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.PreviewSlots[i].Colors.Count)
 				{
 					found = true;
 					string colorString = archetype.PreviewSlots[i].Colors[selectedOverlayIndex];
@@ -516,7 +516,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 							// Stored as "r,g,b,255" in 0–255 bytes, e.g. pure red becomes
 							// "255,0,0,255"; alpha is always written as opaque.
 							archetype.PreviewSlots[i].Colors[selectedOverlayIndex] =
-								$"{c32.r},{c32.g},{c32.b},{255}";
+								$"{c32.r},{c32.g},{c32.b},255";
 							break;
 					}
 					break;
@@ -530,7 +530,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 		{
 			for (int i = 0; i < archetype.BaseSlots.Count; i++)
 			{
-				if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == (int)archetype.BaseSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.BaseSlots[i].Colors.Count)
+				if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == archetype.BaseSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.BaseSlots[i].Colors.Count)
 				{
 					string colorString = archetype.BaseSlots[i].Colors[selectedOverlayIndex];
 					switch (colorString)
@@ -548,7 +548,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 						default:
 							Color32 c32 = _color;
 							archetype.BaseSlots[i].Colors[selectedOverlayIndex] =
-								$"{c32.r},{c32.g},{c32.b},{255}";
+								$"{c32.r},{c32.g},{c32.b},255";
 							break;
 					}
 					break;
@@ -567,14 +567,14 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 		setSlotAndOverlayName();
 	}
 
-	private void XUiC_SlotLayerEditor_OnSelectedLayerChanged(int index)
+	private void LayerSelector_OnSelectedLayerChanged(int index)
 	{
 		selectedLayer = index;
 		setSelectedColor();
 		setSlotAndOverlayName();
 	}
 
-	private void XUiC_SlotLayerEditor_OnSelectedSlotChanged(int index)
+	private void SlotSelector_OnSelectedSlotChanged(int index)
 	{
 		selectedSlot = index;
 		setSelectedColor();
@@ -592,7 +592,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 		{
 			for (int i = 0; i < archetype.PreviewSlots.Count; i++)
 			{
-				if (selectedSlot == (int)archetype.PreviewSlots[i].EquipmentSlot && selectedLayer == (int)archetype.PreviewSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.PreviewSlots[i].Colors.Count)
+				if (selectedSlot == (int)archetype.PreviewSlots[i].EquipmentSlot && selectedLayer == archetype.PreviewSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.PreviewSlots[i].Colors.Count)
 				{
 					string colorString = archetype.PreviewSlots[i].Colors[selectedOverlayIndex];
 					colorPicker.SelectedColor = getColorFromString(colorString, archetype.HairColor, archetype.EyeColor, archetype.SkinColor);
@@ -604,7 +604,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 
 		for (int i = 0; i < archetype.BaseSlots.Count; i++)
 		{
-			if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == (int)archetype.BaseSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.BaseSlots[i].Colors.Count)
+			if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == archetype.BaseSlots[i].EquipmentLayer && selectedOverlayIndex < archetype.BaseSlots[i].Colors.Count)
 			{
 				string colorString = archetype.BaseSlots[i].Colors[selectedOverlayIndex];
 				colorPicker.SelectedColor = getColorFromString(colorString, archetype.HairColor, archetype.EyeColor, archetype.SkinColor);
@@ -628,7 +628,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 			for (int i = 0; i < archetype.PreviewSlots.Count; i++)
 			{
 				if (selectedSlot == (int)archetype.PreviewSlots[i].EquipmentSlot &&
-				    selectedLayer == (int)archetype.PreviewSlots[i].EquipmentLayer)
+				    selectedLayer == archetype.PreviewSlots[i].EquipmentLayer)
 				{
 					found = true;
 					// Unlike the colour lookup, this loop does not break, so when several slots
@@ -646,7 +646,7 @@ public class XUiC_ArchetypesWindowGroup : XUiController
 		{
 			for (int i = 0; i < archetype.BaseSlots.Count; i++)
 			{
-				if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == (int)archetype.BaseSlots[i].EquipmentLayer)
+				if (selectedSlot == (int)archetype.BaseSlots[i].EquipmentSlot && selectedLayer == archetype.BaseSlots[i].EquipmentLayer)
 				{
 					slotSetName = archetype.BaseSlots[i].Name;
 					if (selectedOverlayIndex < archetype.BaseSlots[i].Textures.Count)

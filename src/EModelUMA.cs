@@ -1,4 +1,3 @@
-using System;
 using UMA;
 using UMA.PoseTools;
 using UnityEngine;
